@@ -220,7 +220,7 @@ public partial class MainWindow : Window
         {
             // The bar maximum is the file count, so the callback's count maps straight onto
             // progress, e.g. 3 of 12 files fills a quarter.
-            Progress.Maximum = files.Count;
+            Progress.IsIndeterminate = false; Progress.Maximum = files.Count;
             // The progress callback runs off the UI thread and is marshalled synchronously before
             // the control updates.
             await engine.ApplyAsync(files, !Product.Privacy, (item, count) => Dispatcher.Invoke(() =>

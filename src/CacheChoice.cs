@@ -1,0 +1,19 @@
+namespace SuiteApp
+{
+    /// <summary>A cache category: its label, the browser process, the data root and how to walk it.</summary>
+    internal sealed class CacheChoice
+    {
+        public CacheChoice(string label, string detail, string process, string root, string relative, bool oldOnly)
+        {
+            Label = label; Detail = detail; Process = process; Root = root; Relative = relative; OldOnly = oldOnly;
+        }
+        public string Label { get; }
+        public string Detail { get; }
+        public string Process { get; }
+        public string Root { get; }
+        /// <summary>"chromium", "firefox" or "temp": which folders beneath Root hold the cache.</summary>
+        public string Relative { get; }
+        /// <summary>Only files last changed at least seven days ago.</summary>
+        public bool OldOnly { get; }
+    }
+}
