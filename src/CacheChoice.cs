@@ -1,14 +1,13 @@
 namespace SuiteApp
 {
-    /// <summary>A cache category: its label, the browser process, the data root and how to walk it.</summary>
+    /// <summary>A cache category: its label, the browser process, the data root and how to walk it; the detail is not read.</summary>
     internal sealed class CacheChoice
     {
         public CacheChoice(string label, string detail, string process, string root, string relative, bool oldOnly)
         {
-            Label = label; Detail = detail; Process = process; Root = root; Relative = relative; OldOnly = oldOnly;
+            Label = label; Process = process; Root = root; Relative = relative; OldOnly = oldOnly;
         }
         public string Label { get; }
-        public string Detail { get; }
         public string Process { get; }
         public string Root { get; }
         /// <summary>"chromium", "firefox" or "temp": which folders beneath Root hold the cache.</summary>
