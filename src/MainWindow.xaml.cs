@@ -146,7 +146,7 @@ public partial class MainWindow : Window
     private IEnumerable<string> CacheRoots(CacheChoice choice)
     {
         // The temp category is scanned from the temp folder itself with no profile walk.
-        if (choice.Relative == "temp") { yield return choice.Root; yield break; }
+        if (choice.Layout == "temp") { yield return choice.Root; yield break; }
         if (!Directory.Exists(choice.Root)) yield break;
         Safety.Validate(choice.Root);
         foreach (var profile in Directory.EnumerateDirectories(choice.Root))
@@ -157,8 +157,8 @@ public partial class MainWindow : Window
             var name = Path.GetFileName(profile);
             // For Chromium-based browsers only "Default" and "Profile N" folders count as
             // profiles; other folders under User Data are ignored.
-            if (choice.Relative == "chromium" && name != "Default" && !name.StartsWith("Profile ", StringComparison.Ordinal)) continue;
-            foreach (var relative in choice.Relative == "chromium" ? new[] { @"Cache\Cache_Data", "Code Cache", "GPUCache" } : new[] { @"cache2\entries" })
+            if (choice.Layout == "chromium" && name != "Default" && !name.StartsWith("Profile ", StringComparison.Ordinal)) continue;
+            foreach (var relative in choice.Layout == "chromium" ? new[] { @"Cache\Cache_Data", "Code Cache", "GPUCache" } : new[] { @"cache2\entries" })
             { var candidate = Path.Combine(profile, relative); if (Directory.Exists(candidate)) yield return candidate; }
         }
     }
