@@ -90,7 +90,6 @@ public partial class MainWindow : Window
             try { await WindowScreenshotExporter.ExportAsync(this, args[exportIndex + 1]); Application.Current.Shutdown(0); }
             catch (Exception exception) { File.WriteAllText(args[exportIndex + 1] + ".error.txt", exception.ToString()); Application.Current.Shutdown(2); }
         }
-        await Task.CompletedTask;
     }
 
     private async void AddFilesClick(object sender, RoutedEventArgs e)
